@@ -55,6 +55,8 @@ namespace ClientServer
                         //which was causing me a problem with userDispatcherForm in the dispatch application
                         // With disatincet clinet and server objects - the problem goes away
                         udpAliveNotifyClient = new UdpClient();
+                        // Without this the OS refuses to connect to a broadcast address
+                        udpAliveNotifyClient.EnableBroadcast = true;
             
                         //create a remote endpoint using supplied IP and ECHOPORT
                         udpAliveNotifyClient.Connect(ServerAddr,ClientServerConstants.UDPALIVENOTIFYPORT);

@@ -82,9 +82,9 @@ namespace ClientServer
 
                 //create an endpoint on the current host is on with the echo port number
                 IPHostEntry IPHost = Dns.GetHostByName(Dns.GetHostName());
-                // The socket binds only to the first address the host name resolves to, so notices
-                // sent to other local addresses of this host are not received.
-                IPEndPoint endPoint = new IPEndPoint(IPHost.AddressList[0],
+                // The socket binds to any address of this host, so that notices sent to a
+                // broadcast address are received too.
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Any,
                                                      ClientServerConstants.UDPALIVENOTIFYPORT);
                 //Cast from IPEndpoint to EndPoint
                 EndPoint epEndPoint = (EndPoint)endPoint;
@@ -106,6 +106,12 @@ namespace ClientServer
 
                     //Recieve the data
                     int BytesReceivedUdp = udpNotifySocket.ReceiveFrom(aliveNotifyBytes, ref senderEpEndPoint);
+                    // Wait until the reader has taken the previous datagram and set the count back
+                    // to 0, so that none is overwritten. stop_Aliveservers ends the wait.
+                    while (this.udpAliveNotifyBytesReceived > 0 && udpAliveThread != null)
+                    {
+                        Thread.Sleep(1);
+                    }
                     // P and V bracket the updates of both public fields, with S starting at 1, so
                     // a reader using the same pair sees the byte count and the text from the same
                     // datagram.
@@ -122,7 +128,7 @@ namespace ClientServer
                     V();
 
                 }  //end of do loop
-                while (true);
+                while (udpAliveThread != null);
             }//end of try
             catch (SocketException se) // exception thrown if udp 'alivenotify' socket is closed
             {                          // via netowrk disconnect, or by mannually close of socket.
