@@ -351,7 +351,7 @@ namespace WinChatFormLibrary
 			// 
 			this.lblMessage.Location = new System.Drawing.Point(8, 210);
 			this.lblMessage.Size = new System.Drawing.Size(224, 16);
-			this.lblMessage.Visible = false;
+			this.lblMessage.Visible = true;
 			// 
 			// UserFrm
 			//
@@ -716,6 +716,8 @@ namespace WinChatFormLibrary
 
 									panelChat.Top = 0;
 									sendButton.Enabled = true;
+									typedMessage.Enabled = true;
+									if (callInitiation != null) callInitiation();
 									panelChat.Focus();
 									panelChat.BringToFront();
 									SendIamlive(strBroadcastingIPAddress, strMyIPAddress, strMyID, strMyID, "Busy",
@@ -790,6 +792,8 @@ namespace WinChatFormLibrary
 
 								panelChat.Top = 0;
 								sendButton.Enabled = true;
+								typedMessage.Enabled = true;
+								if (callInitiation != null) callInitiation();
 								panelChat.Focus();
 								panelChat.BringToFront();
 								SendIamlive(strBroadcastingIPAddress, strMyIPAddress, strMyID, strMyID, "Busy",
@@ -797,14 +801,15 @@ namespace WinChatFormLibrary
 							}
 							if (txtQuestionResult.Text.ToString().Trim().Equals("False"))
 							{
-								SendRouteReply(strMyID, strMyID, root.ChildNodes[1].InnerText, root.ChildNodes[4].InnerText,
-									root.ChildNodes[5].InnerText, "Free", "No");
+								alreadyReceived = false;
+								SendRouteReply(strMyID, strMyID, root.ChildNodes[1].InnerText, root.ChildNodes[4].InnerText + strMyID + ";",
+									strMyID + ";" + root.ChildNodes[5].InnerText, "Free", "No");
 							}
 						}
-						if (alreadyChating)
+						else if (alreadyChating)
 						{
-							SendRouteReply(strMyID, strMyID, root.ChildNodes[1].InnerText, root.ChildNodes[4].InnerText,
-								root.ChildNodes[5].InnerText, "Busy", "No");
+							SendRouteReply(strMyID, strMyID, root.ChildNodes[1].InnerText, root.ChildNodes[4].InnerText + strMyID + ";",
+								strMyID + ";" + root.ChildNodes[5].InnerText, "Busy", "No");
 						}
 					}
 					else
@@ -1204,6 +1209,7 @@ namespace WinChatFormLibrary
 		private void doneButton_Click(object sender, System.EventArgs e)
 		{
 			alreadyChating = false;
+			if (callEnding != null) callEnding();
 			SendHangUpPackage(strMyID, strMyID, strChatBuddyID, strChatPath, strChatBackPath);
 			ChatTextBox.Clear();
 			panelChat.Top = 272;
@@ -1227,7 +1233,8 @@ namespace WinChatFormLibrary
 		{
 			try
 			{
-				SendIamlive(txtBroadcasting.Text.ToString(), strMyIPAddress, strMyID.ToString(), strMyIPAddress, "Free",
+				strBroadcastingIPAddress = txtBroadcasting.Text;
+				SendIamlive(txtBroadcasting.Text.ToString(), strMyIPAddress, strMyID.ToString(), strMyID, "Free",
 					"Yes", "On", strMyID.ToString() + ";");
 				if (!timer1.Enabled)
 				{
