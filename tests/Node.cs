@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -21,6 +22,10 @@ namespace WinChat.Tests
     {
         public const string Broadcast = "127.255.255.255";
         public UserFrm Form;
+        // The form's receiving thread reorders its panels, so the controls are listed once, at load,
+        // and the UI thread is reached through a control of its own rather than the form's handle.
+        private List<Control> controls;
+        private Control uiThread;
         private readonly Thread ui;
         private readonly Socket sniffer = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Udp);
         private readonly List<Sent> sent = new List<Sent>();
@@ -40,19 +45,30 @@ namespace WinChat.Tests
             {
                 Form = new UserFrm();
                 // before UserFrm_Load copies it, so that nothing is sent off this host
-                Find<TextBox>(t => t.Text == "192.168.0.255").Text = Broadcast;
-                Form.Load += (s, e) => loaded.Set();
+                All(Form).OfType<TextBox>().First(t => t.Text == "192.168.0.255").Text = Broadcast;
+                Form.Load += (s, e) =>
+                {
+                    controls = All(Form).ToList();
+                    uiThread = new Control();
+                    uiThread.CreateControl();
+                    loaded.Set();
+                };
                 Application.Run(Form);
-            });
+            }) { IsBackground = true };
             ui.Start();
             Assert.True(loaded.WaitOne(30000), "form not loaded");
             Thread.Sleep(300);
         }
 
+        // Lets the handlers finish first, and waits until the form's receiving thread has ended,
+        // so that no thread of this form touches controls while the next form is made.
         public void Close()
         {
-            Do(() => Form.Close());
+            Thread alive = (Thread)typeof(UserFrm).GetField("AliveThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+            Thread.Sleep(200);
+            Do(() => { uiThread.Dispose(); Form.Close(); });
             ui.Join(10000);
+            alive.Join(10000);
         }
 
         public void Dispose()
@@ -61,12 +77,19 @@ namespace WinChat.Tests
             sniffer.Close();
         }
 
-        public T On<T>(Func<T> read) { return (T)Form.Invoke(read); }
-        public void Do(Action act) { Form.Invoke(act); }
+        public T On<T>(Func<T> read)
+        {
+            if (!uiThread.InvokeRequired) return read();
+            IAsyncResult call = uiThread.BeginInvoke(read);
+            Assert.True(call.AsyncWaitHandle.WaitOne(10000), "UI thread does not answer");
+            return (T)uiThread.EndInvoke(call);
+        }
+
+        public void Do(Action act) { On(() => { act(); return true; }); }
 
         public T Find<T>(Func<T, bool> match) where T : Control
         {
-            return All(Form).OfType<T>().FirstOrDefault(match);
+            return controls.OfType<T>().FirstOrDefault(match);
         }
 
         private static IEnumerable<Control> All(Control parent)
