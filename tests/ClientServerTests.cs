@@ -54,6 +54,44 @@ namespace WinChat.Tests
         }
 
         [Fact]
+        public void StopRightAfterStartEndsTheThread()
+        {
+            server.stop_Aliveservers();
+            Thread.Sleep(200);
+            FieldInfo thread = typeof(TcpUdpServer).GetField("udpAliveThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            TcpUdpServer other = new TcpUdpServer();
+            other.start_Aliveservers();
+            Thread receiver = (Thread)thread.GetValue(other);
+            other.stop_Aliveservers();
+            Assert.True(receiver.Join(5000));
+        }
+
+        [Fact]
+        public void PLetsOneCallerInAtATime()
+        {
+            int inside = 0, most = 0;
+            ManualResetEvent go = new ManualResetEvent(false);
+            ThreadStart work = () =>
+            {
+                go.WaitOne();
+                for (DateTime end = DateTime.Now.AddMilliseconds(500); DateTime.Now < end; )
+                {
+                    server.P();
+                    most = Math.Max(most, ++inside);
+                    inside--;
+                    server.V();
+                }
+            };
+            Thread first = new Thread(work) { IsBackground = true }, second = new Thread(work) { IsBackground = true };
+            first.Start();
+            second.Start();
+            go.Set();
+            Assert.True(first.Join(10000) && second.Join(10000), "a caller waits in P for good");
+            Assert.Equal(1, most);
+            Assert.Equal(1, server.S);
+        }
+
+        [Fact]
         public void NoticeToBroadcastAddressArrives()
         {
             client.sendAliveNotify("127.255.255.255", "to all");

@@ -22,7 +22,7 @@ namespace WinChat.Tests
     {
         public const string Broadcast = "127.255.255.255";
         public UserFrm Form;
-        // The form's receiving thread reorders its panels, so the controls are listed once, at load,
+        // The form reorders its panels as packages arrive, so the controls are listed once, at load,
         // and the UI thread is reached through a control of its own rather than the form's handle.
         private List<Control> controls;
         private Control uiThread;
@@ -38,6 +38,8 @@ namespace WinChat.Tests
                 "<Nodes><T>" + myIP + "</T><N>127.0.0.2</N><F>127.0.0.3</F></Nodes>");
             File.WriteAllText("/Program Files/WinChat/NodeConfigure.txt",
                 "<Nodes><T>N;</T><N>T;F;</N><F>N;</F></Nodes>");
+            // A control touched from another thread than its own then throws, as under a debugger on Windows.
+            Control.CheckForIllegalCrossThreadCalls = true;
             new Thread(Sniff) { IsBackground = true }.Start();
 
             ManualResetEvent loaded = new ManualResetEvent(false);

@@ -68,6 +68,7 @@ namespace WinChat.Tests
         {
             using (Node t = new Node())
             {
+                new ClientServer.TcpUdpClient().sendAliveNotify("127.0.0.1", "not a package");
                 FeedAlive(t, "127.0.0.2", "N", "N", "Free", "On", "N;");
                 FeedAlive(t, "127.0.0.3", "F", "N", "Free", "On", "F;N;");
                 FeedAlive(t, "127.0.0.3", "X", "F", "Free", "On", "X;F;");  // F is no neighbour of T

@@ -94,6 +94,11 @@ namespace ClientServer
                  {
                         blSendSucess = false;
                  }
+                 finally
+                 {
+                        // Each attempt makes its own socket, so it is closed whether or not the send worked
+                        if (udpAliveNotifyClient != null) udpAliveNotifyClient.Close();
+                 }
 
         }// End while loop
         }

@@ -38,7 +38,11 @@ namespace ClientServer
             try
             {
                 // Receiving runs on its own thread because ReceiveFrom blocks. start_Aliveservers
-                // returns at once, and any failure to start the thread is ignored.
+                // returns at once, and any failure to start the thread is ignored. The socket is
+                // made here, so that a stop right after this start finds it and closes it.
+                //Create the udp notify receive socket.
+                udpNotifySocket = new Socket(AddressFamily.InterNetwork,
+                                SocketType.Dgram,ProtocolType.Udp);
                 udpAliveThread = new Thread(new ThreadStart(receiveAliveNotify));
                 udpAliveThread.Start();
             }
@@ -57,8 +61,8 @@ namespace ClientServer
             try
             {
                 // Closing the socket makes the blocked ReceiveFrom throw a SocketException, which
-                // ends the receive loop and its thread. The socket is still null if the thread has
-                // not created it yet.
+                // ends the receive loop and its thread. The socket is still null if the server was
+                // never started.
                 if (udpNotifySocket != null) udpNotifySocket.Close();
                 udpAliveThread = null;
             }
@@ -76,10 +80,6 @@ namespace ClientServer
         {
             try
             {
-                //Create the udp notify receive socket.
-                udpNotifySocket = new Socket(AddressFamily.InterNetwork,
-                                SocketType.Dgram,ProtocolType.Udp);
-
                 //create an endpoint on the current host is on with the echo port number
                 IPHostEntry IPHost = Dns.GetHostByName(Dns.GetHostName());
                 // The socket binds to any address of this host, so that notices sent to a
@@ -134,6 +134,9 @@ namespace ClientServer
             {                          // via netowrk disconnect, or by mannually close of socket.
                 int socketError = se.ErrorCode;  // The socket listening thread us teminated
             }
+            catch (ObjectDisposedException) // the socket was closed before Bind or ReceiveFrom was entered
+            {
+            }
 
         }//end of receiveAliveNotify
 
@@ -160,16 +163,17 @@ namespace ClientServer
         /// </summary>
         public void P()
         {
+            int s;
             do
             {
-
-            } while (S <= 0);
-            S--;
+                // S is read afresh each time, and taken only if no other caller took it meanwhile
+                s = Volatile.Read(ref S);
+            } while (s <= 0 || Interlocked.CompareExchange(ref S, s - 1, s) != s);
         }
 
         public void V()
         {
-            S++;
+            Interlocked.Increment(ref S);
         }
     }
 }

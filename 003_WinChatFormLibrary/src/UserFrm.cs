@@ -626,9 +626,11 @@ namespace WinChatFormLibrary
 		
 		public void HandleReceivePackage()
 		{
-			try
+			// A package that can't be read is dropped and the next one is read; the loop ends when
+			// exitprogram has let the server go.
+			while (UdpAliveServer != null)
 			{
-				while (true)
+				try
 				{
 					if (UdpAliveServer.udpAliveNotifyBytesReceived > 0)
 					{
@@ -636,43 +638,44 @@ namespace WinChatFormLibrary
 						xml.XmlResolver = null;
 
 						UdpAliveServer.P();
-						xml.LoadXml(UdpAliveServer.AlivedataReceivedUcp.ToString());
+						string strPackage = UdpAliveServer.AlivedataReceivedUcp.ToString();
 
 						UdpAliveServer.udpAliveNotifyBytesReceived = 0;
 						UdpAliveServer.V();
+						xml.LoadXml(strPackage);
 
 						XmlNode root = xml.DocumentElement;
 
-						
+						// The handlers change the window's controls, so they run on its own thread.
 						if (root.ChildNodes[0].InnerText.ToString().Equals("Alive"))
 						{
-                            this.HandleAlive(root);
+                            this.Invoke((MethodInvoker)delegate { this.HandleAlive(root); });
 						}
 
 						if (root.ChildNodes[0].InnerText.ToString().Equals("Request"))
 						{
-							this.HandleRequest(root);
+							this.Invoke((MethodInvoker)delegate { this.HandleRequest(root); });
 						}
 
 						if (root.ChildNodes[0].InnerText.ToString().Equals("Reply"))
 						{
-							this.HandleReply(root);
+							this.Invoke((MethodInvoker)delegate { this.HandleReply(root); });
 						}
 
 						if (root.ChildNodes[0].InnerText.ToString().Equals("Chat"))
 						{
-							this.HandleChatPayload(root);
+							this.Invoke((MethodInvoker)delegate { this.HandleChatPayload(root); });
 						}
 
 						if (root.ChildNodes[0].InnerText.ToString().Equals("Hangup"))
 						{
-							this.HandleHangup(root);
+							this.Invoke((MethodInvoker)delegate { this.HandleHangup(root); });
 						}
 					}
 				}
-			}
-			catch
-			{               
+				catch
+				{               
+				}
 			}
 		}
 
@@ -701,6 +704,7 @@ namespace WinChatFormLibrary
 								ShowMessageBox(root.ChildNodes[1].InnerText + " agree to chat, continue to chat?");
 								do
 								{
+									Application.DoEvents();
 								} while (blExitMessageBox == false);
 								if (txtQuestionResult.Text.ToString().Trim().Equals("True"))
 								{
@@ -772,6 +776,7 @@ namespace WinChatFormLibrary
 							ShowMessageBox(root.ChildNodes[1].InnerText + " send a request to chat,do you accept?");
 							do
 							{
+								Application.DoEvents();
 							}	
 							while (blExitMessageBox == false);
 							if (txtQuestionResult.Text.ToString().Trim().Equals("True"))
