@@ -12,6 +12,7 @@ namespace WinChat.Tests
     {
         private readonly TcpUdpServer server = new TcpUdpServer();
         private readonly TcpUdpClient client = new TcpUdpClient();
+        private static readonly FieldInfo receiverOf = typeof(TcpUdpServer).GetField("udpAliveThread", BindingFlags.NonPublic | BindingFlags.Instance);
 
         public ClientServerTests()
         {
@@ -47,8 +48,7 @@ namespace WinChat.Tests
             client.sendAliveNotify("127.0.0.1", "<Package><Type>Alive</Type></Package>");
             Assert.Equal("<Package><Type>Alive</Type></Package>", Take());
 
-            Thread receiver = (Thread)typeof(TcpUdpServer)
-                .GetField("udpAliveThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(server);
+            Thread receiver = (Thread)receiverOf.GetValue(server);
             server.stop_Aliveservers();
             Assert.True(receiver.Join(5000));
         }
@@ -58,10 +58,9 @@ namespace WinChat.Tests
         {
             server.stop_Aliveservers();
             Thread.Sleep(200);
-            FieldInfo thread = typeof(TcpUdpServer).GetField("udpAliveThread", BindingFlags.NonPublic | BindingFlags.Instance);
             TcpUdpServer other = new TcpUdpServer();
             other.start_Aliveservers();
-            Thread receiver = (Thread)thread.GetValue(other);
+            Thread receiver = (Thread)receiverOf.GetValue(other);
             other.stop_Aliveservers();
             Assert.True(receiver.Join(5000));
         }

@@ -22,9 +22,7 @@ namespace WinChat.Tests
     {
         public const string Broadcast = "127.255.255.255";
         public UserFrm Form;
-        // The form reorders its panels as packages arrive, so the controls are listed once, at load,
-        // and the UI thread is reached through a control of its own rather than the form's handle.
-        private List<Control> controls;
+        // The UI thread is reached through a control of its own rather than the form's handle.
         private Control uiThread;
         private readonly Thread ui;
         private readonly Socket sniffer = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Udp);
@@ -47,10 +45,9 @@ namespace WinChat.Tests
             {
                 Form = new UserFrm();
                 // before UserFrm_Load copies it, so that nothing is sent off this host
-                All(Form).OfType<TextBox>().First(t => t.Text == "192.168.0.255").Text = Broadcast;
+                Find<TextBox>(t => t.Text == "192.168.0.255").Text = Broadcast;
                 Form.Load += (s, e) =>
                 {
-                    controls = All(Form).ToList();
                     uiThread = new Control();
                     uiThread.CreateControl();
                     loaded.Set();
@@ -91,7 +88,7 @@ namespace WinChat.Tests
 
         public T Find<T>(Func<T, bool> match) where T : Control
         {
-            return controls.OfType<T>().FirstOrDefault(match);
+            return All(Form).OfType<T>().FirstOrDefault(match);
         }
 
         private static IEnumerable<Control> All(Control parent)
