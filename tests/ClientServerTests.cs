@@ -6,7 +6,7 @@ using Xunit;
 
 namespace WinChat.Tests
 {
-    // Job 11: TcpUdpClient and TcpUdpServer over loopback, read with P/V as UserFrm reads them.
+    // TcpUdpClient and TcpUdpServer over loopback, read with P/V as UserFrm reads them.
     [Collection("port 4570")]
     public class ClientServerTests : IDisposable
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace WinChat.Tests
 {
-    // Jobs 1-10 through a shown UserFrm (node T; N its neighbour, F behind N), fed packages over UDP.
+    // A shown UserFrm (node T; N its neighbour, F behind N), fed packages over UDP.
     [Collection("port 4570")]
     public class UserFrmTests
     {
