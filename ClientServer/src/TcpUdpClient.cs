@@ -15,7 +15,7 @@ namespace ClientServer
         
         private UdpClient  udpAliveNotifyClient;
 
-        private int intSentSucess;  // Counts the send attempts, at most 3
+        private int intSendAttempts;  // Counts the send attempts, at most 3
         private Boolean blSendSucess;
 
         /// <summary>
@@ -32,20 +32,19 @@ namespace ClientServer
         /// <returns>NA.</returns>
         public void sendAliveNotify(string serverIPaddr, string eventToNotify)
         {
-            byte[] AliveNotifyBuffer = new byte[ClientServerConstants.ALIVENOTIFYMESSAGESIZE];
-            intSentSucess = 0;
+            intSendAttempts = 0;
             blSendSucess = false;
             // The loop ends at the first send that completes without an exception, or after three
             // attempts. If the third attempt also fails, the notice is dropped and the caller is
             // not told.
-            while (!blSendSucess && (intSentSucess < 3))
+            while (!blSendSucess && (intSendAttempts < 3))
             {
                  try
                  {
                         // The count is raised before anything that can throw. A malformed address
                         // string therefore uses up all three attempts by failing in Parse each
                         // time.
-                        intSentSucess = intSentSucess + 1;
+                        intSendAttempts = intSendAttempts + 1;
                         //create an IPAddress object using the supplied IPAddress string
                         IPAddress ServerAddr = IPAddress.Parse(serverIPaddr);
 
@@ -63,11 +62,9 @@ namespace ClientServer
 
                         // Since Windows CE does not like the Encoding.ASCII.GetBytes(SomeString)
                         // we build a byte array from the sttring ourselves
-                        Byte[] sendBytesBuffer = new Byte[ClientServerConstants.ALIVENOTIFYMESSAGESIZE];
-                        // This replaces the 512-byte array made above, so the datagram is exactly
-                        // as long as the ASCII form of the notice. For example, "ALIVE" sends 5
-                        // bytes. Characters outside ASCII are sent as '?'.
-                        sendBytesBuffer = Encoding.ASCII.GetBytes(eventToNotify.ToCharArray());
+                        // The datagram is exactly as long as the ASCII form of the notice. For
+                        // example, "ALIVE" sends 5 bytes. Characters outside ASCII are sent as '?'.
+                        Byte[] sendBytesBuffer = Encoding.ASCII.GetBytes(eventToNotify.ToCharArray());
 
                         udpAliveNotifyClient.Send(sendBytesBuffer,sendBytesBuffer.Length);           //seems to work!
 
@@ -76,18 +73,11 @@ namespace ClientServer
                         blSendSucess = true;
             
                  }// end try sending udp message block
-                 catch(SocketException se)
+                 catch(SocketException)
                  {             
                         // A failed attempt keeps the loop going while fewer than three attempts
                         // have been made.
                         blSendSucess = false;
-            
-                        int SEerror = se.ErrorCode;
-                        if(se.ErrorCode != 10054)
-                        {
-                            int errnum = se.ErrorCode;
-                        }
-                        
                  }
 
                  catch(Exception)

@@ -86,23 +86,18 @@ namespace ClientServer
                 // broadcast address are received too.
                 IPEndPoint endPoint = new IPEndPoint(IPAddress.Any,
                                                      ClientServerConstants.UDPALIVENOTIFYPORT);
-                //Cast from IPEndpoint to EndPoint
-                EndPoint epEndPoint = (EndPoint)endPoint;
-
                 //Bind the endpoint to the receive socket
-                udpNotifySocket.Bind(epEndPoint);
+                udpNotifySocket.Bind(endPoint);
 
                 //the udp socket receive loop
                 do
                 {
                     byte[] aliveNotifyBytes = new byte[ClientServerConstants.ALIVENOTIFYMESSAGESIZE];
                     //Another endpoint to test the endpoints
-                    IPEndPoint senderEndPoint = new IPEndPoint(IPHost.AddressList[0],
-                                                               ClientServerConstants.UDPALIVENOTIFYPORT);
-
                     // ReceiveFrom overwrites this with the sender's address. The starting value
                     // only gives it the required type.
-                    EndPoint senderEpEndPoint = (EndPoint)senderEndPoint;
+                    EndPoint senderEpEndPoint = new IPEndPoint(IPHost.AddressList[0],
+                                                               ClientServerConstants.UDPALIVENOTIFYPORT);
 
                     //Recieve the data
                     int BytesReceivedUdp = udpNotifySocket.ReceiveFrom(aliveNotifyBytes, ref senderEpEndPoint);
@@ -119,20 +114,18 @@ namespace ClientServer
                     this.udpAliveNotifyBytesReceived = BytesReceivedUdp;
 
                     //Write the data
-                    string data = Encoding.ASCII.GetString(aliveNotifyBytes, 0, aliveNotifyBytes.Length);
-
                     // The text is decoded from the whole 512-byte buffer rather than from the
                     // bytes received. A 5-byte notice is therefore followed by 507 NUL characters,
                     // and a datagram longer than 512 bytes is cut off.
-                    this.AlivedataReceivedUcp = data.ToString();
+                    this.AlivedataReceivedUcp = Encoding.ASCII.GetString(aliveNotifyBytes, 0, aliveNotifyBytes.Length);
                     V();
 
                 }  //end of do loop
                 while (udpAliveThread != null);
             }//end of try
-            catch (SocketException se) // exception thrown if udp 'alivenotify' socket is closed
+            catch (SocketException) // exception thrown if udp 'alivenotify' socket is closed
             {                          // via netowrk disconnect, or by mannually close of socket.
-                int socketError = se.ErrorCode;  // The socket listening thread us teminated
+                // The socket listening thread us teminated
             }
             catch (ObjectDisposedException) // the socket was closed before Bind or ReceiveFrom was entered
             {
