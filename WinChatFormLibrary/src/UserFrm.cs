@@ -370,8 +370,8 @@ namespace WinChatFormLibrary
 		private void btnChat_Click(object sender, System.EventArgs e)
 		{
 			if (listView1.SelectedIndices.Count > 0 &&
-				listView1.Items[listView1.SelectedIndices[0]].SubItems[1].Text.ToString().Equals("On") && 
-				listView1.Items[listView1.SelectedIndices[0]].SubItems[2].Text.ToString().Equals("Free"))
+				listView1.Items[listView1.SelectedIndices[0]].SubItems[1].Text.Equals("On") && 
+				listView1.Items[listView1.SelectedIndices[0]].SubItems[2].Text.Equals("Free"))
 			{ 
 				//first packet
 				this.SendRouteRequest(strMyID, strMyID, listView1.Items[listView1.SelectedIndices[0]].Text,
@@ -413,7 +413,7 @@ namespace WinChatFormLibrary
 			}
 			catch (Exception E)
 			{
-				MessageBox.Show("LoadIPConfigure: An Exception has occured. \r\n" + E.ToString() + E.Message.ToString(),
+				MessageBox.Show("LoadIPConfigure: An Exception has occured. \r\n" + E.ToString() + E.Message,
 					"Pocket Chat", MessageBoxButtons.OK,
 					MessageBoxIcon.Error ,MessageBoxDefaultButton.Button1);
 
@@ -432,9 +432,9 @@ namespace WinChatFormLibrary
 				bool isFind = false;
 				for (int i = 0; i < root.ChildNodes.Count && !isFind; i++)
 				{
-					if (strNodeIPAddress.Equals(root.ChildNodes[i].InnerText.ToString()))
+					if (strNodeIPAddress.Equals(root.ChildNodes[i].InnerText))
 					{
-						strSearchId = root.ChildNodes[i].Name.ToString();
+						strSearchId = root.ChildNodes[i].Name;
 						isFind = true;
 					}
 				}
@@ -475,7 +475,7 @@ namespace WinChatFormLibrary
 			}
 			catch (Exception E)
 			{
-				MessageBox.Show("UserFrm_Load: An Exception has occured. \r\n" + E.Message.ToString(),
+				MessageBox.Show("UserFrm_Load: An Exception has occured. \r\n" + E.Message,
 					"Pocket Chat", MessageBoxButtons.OK,
 					MessageBoxIcon.Warning ,MessageBoxDefaultButton.Button1);
 			}
@@ -491,9 +491,9 @@ namespace WinChatFormLibrary
 				XmlNode root = xml.DocumentElement;
 				for (int i = 0; i < root.ChildNodes.Count; i++)
 				{
-					if (strNode1.Equals(root.ChildNodes[i].Name.ToString()))
+					if (strNode1.Equals(root.ChildNodes[i].Name))
 					{
-						TestResult = NodeinthePath(strNode2, root.ChildNodes[i].InnerText.ToString());
+						TestResult = NodeinthePath(strNode2, root.ChildNodes[i].InnerText);
 					}
 				}
 
@@ -546,7 +546,7 @@ namespace WinChatFormLibrary
 				node.InnerText = strPath;
 				root.AppendChild(node);
                 
-				UdpAliveClient.sendAliveNotify(strdstIPAddress.ToString(), xml.InnerXml.ToString());
+				UdpAliveClient.sendAliveNotify(strdstIPAddress.ToString(), xml.InnerXml);
 			}
 			catch (Exception)
 			{
@@ -616,7 +616,7 @@ namespace WinChatFormLibrary
 			}
 			catch (Exception E)
 			{
-				MessageBox.Show("LoadConfigure: An Exception has occured. \r\n" + E.ToString() + E.Message.ToString(),
+				MessageBox.Show("LoadConfigure: An Exception has occured. \r\n" + E.ToString() + E.Message,
 					"Pocket Chat", MessageBoxButtons.OK,
 					MessageBoxIcon.Error ,MessageBoxDefaultButton.Button1);
 
@@ -638,7 +638,7 @@ namespace WinChatFormLibrary
 						xml.XmlResolver = null;
 
 						UdpAliveServer.P();
-						string strPackage = UdpAliveServer.AlivedataReceivedUcp.ToString();
+						string strPackage = UdpAliveServer.AlivedataReceivedUcp;
 
 						UdpAliveServer.udpAliveNotifyBytesReceived = 0;
 						UdpAliveServer.V();
@@ -647,27 +647,27 @@ namespace WinChatFormLibrary
 						XmlNode root = xml.DocumentElement;
 
 						// The handlers change the window's controls, so they run on its own thread.
-						if (root.ChildNodes[0].InnerText.ToString().Equals("Alive"))
+						if (root.ChildNodes[0].InnerText.Equals("Alive"))
 						{
                             this.Invoke((MethodInvoker)delegate { this.HandleAlive(root); });
 						}
 
-						if (root.ChildNodes[0].InnerText.ToString().Equals("Request"))
+						if (root.ChildNodes[0].InnerText.Equals("Request"))
 						{
 							this.Invoke((MethodInvoker)delegate { this.HandleRequest(root); });
 						}
 
-						if (root.ChildNodes[0].InnerText.ToString().Equals("Reply"))
+						if (root.ChildNodes[0].InnerText.Equals("Reply"))
 						{
 							this.Invoke((MethodInvoker)delegate { this.HandleReply(root); });
 						}
 
-						if (root.ChildNodes[0].InnerText.ToString().Equals("Chat"))
+						if (root.ChildNodes[0].InnerText.Equals("Chat"))
 						{
 							this.Invoke((MethodInvoker)delegate { this.HandleChatPayload(root); });
 						}
 
-						if (root.ChildNodes[0].InnerText.ToString().Equals("Hangup"))
+						if (root.ChildNodes[0].InnerText.Equals("Hangup"))
 						{
 							this.Invoke((MethodInvoker)delegate { this.HandleHangup(root); });
 						}
@@ -683,21 +683,21 @@ namespace WinChatFormLibrary
 		{
 			try
 			{
-				if (!root.ChildNodes[2].InnerText.ToString().Equals(strMyID) && !root.ChildNodes[1].InnerText.ToString().Equals(strMyID) &&
+				if (!root.ChildNodes[2].InnerText.Equals(strMyID) && !root.ChildNodes[1].InnerText.Equals(strMyID) &&
 					TestNodeConnection(strMyID, root.ChildNodes[2].InnerText))
 				{
 					// find destination
-					if (root.ChildNodes[3].InnerText.ToString().Equals(strMyID))
+					if (root.ChildNodes[3].InnerText.Equals(strMyID))
 					{
 						// process reply
-						if (root.ChildNodes[6].InnerText.ToString().Equals("Busy"))
+						if (root.ChildNodes[6].InnerText.Equals("Busy"))
 						{
 							lblMessage.Text = root.ChildNodes[1].InnerText + " is too busy to talk!";
 							
 						}
-						if (root.ChildNodes[6].InnerText.ToString().Equals("Free"))
+						if (root.ChildNodes[6].InnerText.Equals("Free"))
 						{
-							if (root.ChildNodes[7].InnerText.ToString().Equals("Yes"))
+							if (root.ChildNodes[7].InnerText.Equals("Yes"))
 							{
 								panelUser.SendToBack();
 								blExitMessageBox = false;
@@ -706,7 +706,7 @@ namespace WinChatFormLibrary
 								{
 									Application.DoEvents();
 								} while (blExitMessageBox == false);
-								if (txtQuestionResult.Text.ToString().Trim().Equals("True"))
+								if (txtQuestionResult.Text.Trim().Equals("True"))
 								{
 									alreadyChating = true;
 									panelUser.Top = 272;
@@ -727,13 +727,13 @@ namespace WinChatFormLibrary
 									SendIamlive(strBroadcastingIPAddress, strMyIPAddress, strMyID, strMyID, "Busy",
 										"Yes", "On", strMyID + ";");
 								}
-								if (txtQuestionResult.Text.ToString().Trim().Equals("False"))
+								if (txtQuestionResult.Text.Trim().Equals("False"))
 								{
 									SendHangUpPackage(strMyID, strMyID, root.ChildNodes[1].InnerText,
 										root.ChildNodes[4].InnerText, root.ChildNodes[5].InnerText);
 								}
 							}
-							if (root.ChildNodes[7].InnerText.ToString().Equals("No"))
+							if (root.ChildNodes[7].InnerText.Equals("No"))
 							{
 								lblMessage.Text = root.ChildNodes[1].InnerText + " does not accept your request to talk!";
 							}
@@ -759,11 +759,11 @@ namespace WinChatFormLibrary
 		{
 			try
 			{
-				if (!root.ChildNodes[1].InnerText.ToString().Equals(strMyID) && !root.ChildNodes[2].InnerText.ToString().Equals(strMyID) &&
+				if (!root.ChildNodes[1].InnerText.Equals(strMyID) && !root.ChildNodes[2].InnerText.Equals(strMyID) &&
 					TestNodeConnection(strMyID, root.ChildNodes[2].InnerText))
 				{
 					// find destination
-					if (root.ChildNodes[3].InnerText.ToString().Equals(strMyID))
+					if (root.ChildNodes[3].InnerText.Equals(strMyID))
 					{
 						// process request
 
@@ -779,7 +779,7 @@ namespace WinChatFormLibrary
 								Application.DoEvents();
 							}	
 							while (blExitMessageBox == false);
-							if (txtQuestionResult.Text.ToString().Trim().Equals("True"))
+							if (txtQuestionResult.Text.Trim().Equals("True"))
 							{
 								alreadyChating = true;
 								alreadyReceived = false;
@@ -804,7 +804,7 @@ namespace WinChatFormLibrary
 								SendIamlive(strBroadcastingIPAddress, strMyIPAddress, strMyID, strMyID, "Busy",
 									"Yes", "On", strMyID + ";");
 							}
-							if (txtQuestionResult.Text.ToString().Trim().Equals("False"))
+							if (txtQuestionResult.Text.Trim().Equals("False"))
 							{
 								alreadyReceived = false;
 								SendRouteReply(strMyID, strMyID, root.ChildNodes[1].InnerText, root.ChildNodes[4].InnerText + strMyID + ";",
@@ -834,11 +834,11 @@ namespace WinChatFormLibrary
 		{
 			try
 			{
-				if (!root.ChildNodes[2].InnerText.ToString().Equals(strMyID) && !root.ChildNodes[1].InnerText.ToString().Equals(strMyID) &&
+				if (!root.ChildNodes[2].InnerText.Equals(strMyID) && !root.ChildNodes[1].InnerText.Equals(strMyID) &&
 					TestNodeConnection(strMyID, root.ChildNodes[2].InnerText))
 				{
 					// find destination
-					if (root.ChildNodes[3].InnerText.ToString().Equals(strMyID))
+					if (root.ChildNodes[3].InnerText.Equals(strMyID))
 					{
 						// process chat message
 						ChatTextBox.AppendText(root.ChildNodes[1].InnerText + " << " + root.ChildNodes[6].InnerText + "\r\n");
@@ -862,11 +862,11 @@ namespace WinChatFormLibrary
 		{
 			try
 			{
-				if (!root.ChildNodes[2].InnerText.ToString().Equals(strMyID) && !root.ChildNodes[1].InnerText.ToString().Equals(strMyID) &&
+				if (!root.ChildNodes[2].InnerText.Equals(strMyID) && !root.ChildNodes[1].InnerText.Equals(strMyID) &&
 					TestNodeConnection(strMyID, root.ChildNodes[2].InnerText))
 				{
 					// find destination
-					if (root.ChildNodes[3].InnerText.ToString().Equals(strMyID))
+					if (root.ChildNodes[3].InnerText.Equals(strMyID))
 					{
 						// process Hangup
 						if (alreadyChating)
@@ -894,7 +894,7 @@ namespace WinChatFormLibrary
 		{
 			try
 			{
-				if (!root.ChildNodes[1].InnerText.ToString().Equals(strMyIPAddress) && !root.ChildNodes[2].InnerText.ToString().Equals(strMyID) &&
+				if (!root.ChildNodes[1].InnerText.Equals(strMyIPAddress) && !root.ChildNodes[2].InnerText.Equals(strMyID) &&
 					TestNodeConnection(strMyID, root.ChildNodes[3].InnerText))
 				{
 					int i = 0;
@@ -904,23 +904,23 @@ namespace WinChatFormLibrary
 					{
 						for (i = 0; i < listView1.Items.Count && !found; i++)
 						{
-							if (root.ChildNodes[2].InnerText.ToString().Equals(listView1.Items[i].Text))
+							if (root.ChildNodes[2].InnerText.Equals(listView1.Items[i].Text))
 							{
 								found = true;
-								if (root.ChildNodes[5].InnerText.ToString().Equals("Yes") &&
+								if (root.ChildNodes[5].InnerText.Equals("Yes") &&
 									listView1.Items[i].SubItems[3].Text.Equals("No"))
 								{
-									listView1.Items[i].SubItems[3].Text = root.ChildNodes[5].InnerText.ToString();
+									listView1.Items[i].SubItems[3].Text = root.ChildNodes[5].InnerText;
 									listView1.Refresh();
 								}
-								if (!root.ChildNodes[6].InnerText.ToString().Equals(listView1.Items[i].SubItems[1].Text))
+								if (!root.ChildNodes[6].InnerText.Equals(listView1.Items[i].SubItems[1].Text))
 								{
-									listView1.Items[i].SubItems[1].Text = root.ChildNodes[6].InnerText.ToString();
+									listView1.Items[i].SubItems[1].Text = root.ChildNodes[6].InnerText;
 									listView1.Refresh();
 								}
-								if (!root.ChildNodes[4].InnerText.ToString().Equals(listView1.Items[i].SubItems[2].Text))
+								if (!root.ChildNodes[4].InnerText.Equals(listView1.Items[i].SubItems[2].Text))
 								{
-									listView1.Items[i].SubItems[2].Text = root.ChildNodes[4].InnerText.ToString();
+									listView1.Items[i].SubItems[2].Text = root.ChildNodes[4].InnerText;
 									listView1.Refresh();
 								}
 							}
@@ -929,25 +929,25 @@ namespace WinChatFormLibrary
 					}
 					if (!found && alreadyChating == false)
 					{
-						ListViewItem listItem = new ListViewItem(root.ChildNodes[2].InnerText.ToString());
+						ListViewItem listItem = new ListViewItem(root.ChildNodes[2].InnerText);
 						listItem.SubItems.Add("On");
-						listItem.SubItems.Add(root.ChildNodes[4].InnerText.ToString());
-						listItem.SubItems.Add(root.ChildNodes[5].InnerText.ToString());
-						listItem.SubItems.Add(root.ChildNodes[1].InnerText.ToString());
+						listItem.SubItems.Add(root.ChildNodes[4].InnerText);
+						listItem.SubItems.Add(root.ChildNodes[5].InnerText);
+						listItem.SubItems.Add(root.ChildNodes[1].InnerText);
 						this.listView1.Items.Add(listItem);
 
 						this.listView1.Refresh();
 					}
 
 					// checking the I am the neighbor or not
-					string strMyAlivePath = root.ChildNodes[7].InnerText.ToString();
+					string strMyAlivePath = root.ChildNodes[7].InnerText;
 
 					if (NodeinthePath(strMyID.ToString(), strMyAlivePath).Equals(false))
 					{
-						SendIamlive(txtBroadcasting.Text.ToString(), root.ChildNodes[1].InnerText.ToString(), 
-							root.ChildNodes[2].InnerText.ToString(), strMyID, root.ChildNodes[4].InnerText.ToString(),
-							"No", root.ChildNodes[6].InnerText.ToString(),
-							root.ChildNodes[7].InnerText.ToString() + strMyID.ToString() + ";");
+						SendIamlive(txtBroadcasting.Text, root.ChildNodes[1].InnerText, 
+							root.ChildNodes[2].InnerText, strMyID, root.ChildNodes[4].InnerText,
+							"No", root.ChildNodes[6].InnerText,
+							root.ChildNodes[7].InnerText + strMyID.ToString() + ";");
 					}
 				}
 			}
@@ -960,7 +960,7 @@ namespace WinChatFormLibrary
 		{
 			try
 			{
-				SendIamlive(txtBroadcasting.Text.ToString(), strMyIPAddress, strMyID,
+				SendIamlive(txtBroadcasting.Text, strMyIPAddress, strMyID,
 					strMyID, "Free",
 					"Yes", "On",
 					strMyID.ToString() + ";");
@@ -1012,7 +1012,7 @@ namespace WinChatFormLibrary
 
 				string strNextNodeIPAddress = GetIPAddressbyID(FindNextNodeinthePath(strCID, strPath));
 
-				UdpAliveClient.sendAliveNotify(strNextNodeIPAddress, xml.InnerXml.ToString());
+				UdpAliveClient.sendAliveNotify(strNextNodeIPAddress, xml.InnerXml);
 			}
 			catch (Exception)
 			{
@@ -1053,7 +1053,7 @@ namespace WinChatFormLibrary
 				node.InnerText = strBackPath;
 				root.AppendChild(node);
 
-				UdpAliveClient.sendAliveNotify(strBroadcastingIPAddress, xml.InnerXml.ToString());
+				UdpAliveClient.sendAliveNotify(strBroadcastingIPAddress, xml.InnerXml);
 			}
 			catch (Exception)
 			{
@@ -1096,7 +1096,7 @@ namespace WinChatFormLibrary
 
 				string strNextNodeIPAddress = GetIPAddressbyID(FindNextNodeinthePath(strCID, strPath));
 
-				UdpAliveClient.sendAliveNotify(strNextNodeIPAddress, xml.InnerXml.ToString());
+				UdpAliveClient.sendAliveNotify(strNextNodeIPAddress, xml.InnerXml);
 			}
 			catch (Exception)
 			{
@@ -1151,7 +1151,7 @@ namespace WinChatFormLibrary
 
 				string strNextBackNodeIPAddress = GetIPAddressbyID(FindNextNodeinthePath(strCID, strBackPath));
 
-				UdpAliveClient.sendAliveNotify(strNextBackNodeIPAddress, xml.InnerXml.ToString());
+				UdpAliveClient.sendAliveNotify(strNextBackNodeIPAddress, xml.InnerXml);
 
 			}
 			catch (Exception)
@@ -1169,7 +1169,7 @@ namespace WinChatFormLibrary
 				XmlNode root = xml.DocumentElement;
 				for (int i = 0; i < root.ChildNodes.Count; i++)
 				{
-					if (strID.Equals(root.ChildNodes[i].Name.ToString()))
+					if (strID.Equals(root.ChildNodes[i].Name))
 					{
 						strIPAddress = root.ChildNodes[i].InnerText;
 					}
@@ -1227,10 +1227,10 @@ namespace WinChatFormLibrary
 
 		private void sendButton_Click(object sender, System.EventArgs e)
 		{
-			if (typedMessage.Text.ToString().Length > 0)
+			if (typedMessage.Text.Length > 0)
 			{
 				SendChatPackage(strMyID, strMyID, strChatBuddyID, strChatPath, strChatBackPath, this.typedMessage.Text);
-				ChatTextBox.AppendText(strMyID.ToString() + " >> " + typedMessage.Text.ToString() + "\r\n");
+				ChatTextBox.AppendText(strMyID.ToString() + " >> " + typedMessage.Text + "\r\n");
 			}
 		}
 
@@ -1239,7 +1239,7 @@ namespace WinChatFormLibrary
 			try
 			{
 				strBroadcastingIPAddress = txtBroadcasting.Text;
-				SendIamlive(txtBroadcasting.Text.ToString(), strMyIPAddress, strMyID.ToString(), strMyID, "Free",
+				SendIamlive(txtBroadcasting.Text, strMyIPAddress, strMyID.ToString(), strMyID, "Free",
 					"Yes", "On", strMyID.ToString() + ";");
 				if (!timer1.Enabled)
 				{
