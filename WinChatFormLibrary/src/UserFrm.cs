@@ -649,7 +649,7 @@ namespace WinChatFormLibrary
 						// The handlers change the window's controls, so they run on its own thread.
 						if (root.ChildNodes[0].InnerText.Equals("Alive"))
 						{
-                            this.Invoke((MethodInvoker)delegate { this.HandleAlive(root); });
+							this.Invoke((MethodInvoker)delegate { this.HandleAlive(root); });
 						}
 
 						if (root.ChildNodes[0].InnerText.Equals("Request"))
