@@ -73,15 +73,10 @@ namespace ClientServer
                         blSendSucess = true;
             
                  }// end try sending udp message block
-                 catch(SocketException)
-                 {             
-                        // A failed attempt keeps the loop going while fewer than three attempts
-                        // have been made.
-                        blSendSucess = false;
-                 }
-
                  catch(Exception)
                  {
+                        // A failed attempt keeps the loop going while fewer than three attempts
+                        // have been made.
                         blSendSucess = false;
                  }
                  finally
